@@ -1,0 +1,78 @@
+namespace nsQUARAVIK.nsPdfConverter.Interop
+{
+    using System.Collections.Generic;
+    using System.Runtime.InteropServices;
+    using nsQUARAVIK.nsClrUtility;
+    using nsQUARAVIK.nsPdfConverter.Interop.detail;
+    using nsCYBEZO;
+
+    internal partial class EnumObject : ae, EnumCtrlClass
+    {
+        private int mFileObjectCount;
+        private readonly Dictionary<int, FileObject> mFileObjects;
+
+        public unsafe EnumObject(TEnumObject* enumObject)
+            : base(enumObject, true)
+        {
+            
+        }
+
+        private void DestroyManaged()
+        {
+            gu();
+        }
+
+        /// <summary>
+        /// Throws InvalidCastException if Dependency holds anything other than a DynamicLibrary.
+        /// </summary>
+        public DynamicLibrary LibraryHandle
+        {
+            protected get
+            {
+                return (DynamicLibrary) Dependency;
+            }
+            set
+            {
+                Dependency = value;
+            }
+        }
+
+        private unsafe TEnumObject* mEnumObject
+        {
+            get
+            {
+                return GetReference();
+            }
+        }
+
+        /// <summary>
+        /// gu runs on both the disposing and the finalizer path before base disposal. The finally
+        /// block ensures the base releases the native object even if gu throws.
+        /// </summary>
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool i)
+        {
+            if (i)
+            {
+                try
+                {
+                    gu();
+                }
+                finally
+                {
+                    base.Dispose(true);
+                }
+            }
+            else
+            {
+                try
+                {
+                    gu();
+                }
+                finally
+                {
+                    base.Dispose(false);
+                }
+            }
+        }
+    }
+}
