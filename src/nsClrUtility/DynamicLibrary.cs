@@ -208,8 +208,10 @@ namespace nsQUARAVIK.nsClrUtility
 
         public virtual unsafe nint Handle => new IntPtr((void*) hModule);
 
-        public virtual string LibraryPath
+        public virtual unsafe string LibraryPath
         {
+            // Null when nothing is loaded.
+            get { return Module1.GetModuleFileName(hModule); }
             // Setter loads the given path with flags 0, releasing any previously loaded module.
             set { Load(value); }
         }

@@ -12,6 +12,23 @@ namespace nsQUARAVIK.nsClrUtility
         /// </summary>
         private Stack<object> mDependencies;
 
+        public DynamicLibraryWithDependencies(string dllPath, IEnumerable<object> dependencies)
+            : base(dllPath)
+        {
+            InitDependencies(dependencies);
+        }
+
+        public DynamicLibraryWithDependencies(string dllPath)
+            : base(dllPath)
+        {
+            InitDependencies();
+        }
+
+        public DynamicLibraryWithDependencies()
+        {
+            InitDependencies();
+        }
+
         private void ReleaseOnFinalize()
         {
             Unload();

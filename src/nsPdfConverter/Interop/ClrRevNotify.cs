@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using nsQUARAVIK.nsPdfConverter.Interop.detail;
 using nsCYBEZO;
 
@@ -13,6 +14,15 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         private RevEventFunction mRevEventFunction;
         unsafe private RevNotify* mRevNotify;
         public event OperationCtrlClass.RevNotifyHandler RevEvent;
+        /// <summary>
+        /// Builds the native RevNotify whose Notify calls RevEvent2.
+        /// </summary>
+        unsafe public ClrRevNotify()
+        {
+            mRevEventFunction = RevEvent2;
+            mRevNotify = (RevNotify*)Marshal.AllocHGlobal(sizeof(RevNotify));
+            mRevNotify->Notify = (delegate* unmanaged[Cdecl]<TNoteType, int, int, void>)Marshal.GetFunctionPointerForDelegate(mRevEventFunction);
+        }
         /// <summary>
         /// Exposes the native pointer for registration; yields whatever the field holds, including
         /// null.
@@ -39,6 +49,11 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         {
             Dispose(true);
             GC.SuppressFinalize(this);
+        }
+        unsafe protected virtual void Dispose(bool disposing)
+        {
+            Marshal.FreeHGlobal((IntPtr)mRevNotify);
+            mRevNotify = null;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using nsQUARAVIK.nsClrUtility;
 using nsCYBEZO;
 using nsQUARAVIK.nsPdfConverter.Interop.detail;
@@ -13,6 +14,68 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
             : base(fileObject, true)
         {
 
+        }
+
+        unsafe public virtual DocObjectClass.Info GetInfo()
+        {
+            IntPtr info = Marshal.AllocHGlobal(Marshal.SizeOf<DocObjectClass.Info>());
+            try
+            {
+                mFileObject->GetInfo(mFileObject, (void*)info);
+                return Marshal.PtrToStructure<DocObjectClass.Info>(info);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(info);
+            }
+        }
+
+        unsafe public virtual int Open(string filePath, DocObjectClass.Capability fileCap)
+        {
+            fixed (char* path = filePath)
+            {
+                return mFileObject->Open(mFileObject, path, (int)fileCap);
+            }
+        }
+
+        unsafe public virtual void Close()
+        {
+            mFileObject->Close(mFileObject);
+        }
+
+        /// <summary>
+        /// data is marshalled into native memory for the call and read back from it; what was
+        /// marshalled is freed afterwards.
+        /// </summary>
+        unsafe public virtual int Control<T>(DocObjectClass.ControlId cid, ref T data)
+        {
+            IntPtr native = Marshal.AllocHGlobal(Marshal.SizeOf<T>());
+            try
+            {
+                Marshal.StructureToPtr(data, native, false);
+                try
+                {
+                    int result = mFileObject->Control(mFileObject, (int)cid, (void*)native);
+                    data = Marshal.PtrToStructure<T>(native);
+                    return result;
+                }
+                finally
+                {
+                    Marshal.DestroyStructure<T>(native);
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(native);
+            }
+        }
+
+        /// <summary>
+        /// data is a copy, so what the native side writes does not reach the caller.
+        /// </summary>
+        public virtual int ControlIn<T>(DocObjectClass.ControlId cid, [In] T data)
+        {
+            return Control(cid, ref data);
         }
 
         /// <summary>

@@ -15,6 +15,77 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
 
         }
 
+        unsafe public int Start(int start, int end)
+        {
+            return mOperationCtrl->Start(mOperationCtrl, start, end);
+        }
+
+        unsafe public int Pause()
+        {
+            return mOperationCtrl->Pause(mOperationCtrl);
+        }
+
+        unsafe public int Resume()
+        {
+            return mOperationCtrl->Resume(mOperationCtrl);
+        }
+
+        unsafe public int Cancel()
+        {
+            return mOperationCtrl->Cancel(mOperationCtrl);
+        }
+
+        unsafe public OperationCtrlClass.Status Statu
+        {
+            get { return (OperationCtrlClass.Status)mOperationCtrl->Status(mOperationCtrl); }
+        }
+
+        unsafe public int Bind(DocObjectClass inDocObj, DocObjectClass outDocObj)
+        {
+            return mOperationCtrl->Bind(mOperationCtrl, ((NativeFileHandle)inDocObj).op_Explicit(), ((NativeFileHandle)outDocObj).op_Explicit());
+        }
+
+        /// <summary>
+        /// Each handler gets a native registration of its own.
+        /// </summary>
+        public event OperationCtrlClass.RevNotifyHandler Notify
+        {
+            add
+            {
+                unsafe
+                {
+                    ClrRevNotify notify = new ClrRevNotify();
+                    notify.RevEvent += value;
+                    int revId = mOperationCtrl->AddRevNotify(mOperationCtrl, (RevNotify*)notify);
+                    mNotifications.Add(value, new NativeRevNotifyInfo { RevId = revId, NativeNotify = notify });
+                }
+            }
+            remove
+            {
+                NativeRevNotifyInfo info;
+                if (mNotifications.TryGetValue(value, out info))
+                {
+                    RemoveRevNotify(info);
+                    mNotifications.Remove(value);
+                }
+            }
+        }
+
+        unsafe private void RemoveRevNotify(NativeRevNotifyInfo info)
+        {
+            mOperationCtrl->RemoveRevNotify(mOperationCtrl, info.RevId);
+            info.NativeNotify.Dispose();
+        }
+
+        private void RemoveAllRevNotify()
+        {
+            foreach (NativeRevNotifyInfo info in mNotifications.Values)
+            {
+                RemoveRevNotify(info);
+            }
+            mNotifications.Clear();
+        }
+
         public DynamicLibrary LibraryHandle
         {
             protected get { return Dependency as DynamicLibrary; }

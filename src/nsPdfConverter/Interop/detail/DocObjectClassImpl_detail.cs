@@ -90,6 +90,23 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
         }
 
         /// <summary>
+        /// Releases the native object when this wrapper owns it and still holds it.
+        /// </summary>
+        private unsafe void ho()
+        {
+            TFileObject* ptr = GetPointer();
+            if (mNeedRelease && ptr != null)
+            {
+                ptr->Release(ptr);
+            }
+        }
+
+        private void hn()
+        {
+            ho();
+        }
+
+        /// <summary>
         /// Release runs first and the base clears the pointer in finally, so the pointer is still
         /// set while it is being released.
         /// </summary>

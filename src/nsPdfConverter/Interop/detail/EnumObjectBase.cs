@@ -81,6 +81,23 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
         }
 
         /// <summary>
+        /// Releases the native object when this wrapper owns it and still holds it.
+        /// </summary>
+        unsafe private void OnDisposing()
+        {
+            TEnumObject* ptr = GetPointer();
+            if (mNeedRelease && ptr != null)
+            {
+                ptr->Release(ptr);
+            }
+        }
+
+        private void OnFinalizing()
+        {
+            OnDisposing();
+        }
+
+        /// <summary>
         /// OnDisposing or OnFinalizing runs while the pointer is still valid; the base then clears
         /// it whatever happens.
         /// </summary>

@@ -85,6 +85,23 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
         }
 
         /// <summary>
+        /// Releases the native object when this wrapper owns it and still holds it.
+        /// </summary>
+        unsafe private void OnDisposing()
+        {
+            TOperationControl* ptr = GetPointer();
+            if (mNeedRelease && ptr != null)
+            {
+                ptr->Release(ptr);
+            }
+        }
+
+        private void OnFinalizing()
+        {
+            OnDisposing();
+        }
+
+        /// <summary>
         /// Hooks run before the base clears the pointer, so they can still reach it; finally
         /// ensures clearing even if a hook throws.
         /// </summary>
