@@ -372,11 +372,11 @@ static int operation_start(TOperationControl *self, int start, int end)
     return 0;
 }
 
-/* Moves the status from one of the two given states to another; 0 when it did. */
-static int change_status(Operation *op, int from1, int from2, int to)
+/* Moves the status from one of the given states to another; 0 when it did. */
+static int change_status(Operation *op, int from1, int from2, int from3, int to)
 {
     pthread_mutex_lock(&op->state_lock);
-    int changed = op->status == from1 || op->status == from2;
+    int changed = op->status == from1 || op->status == from2 || op->status == from3;
     if (changed) {
         op->status = to;
         pthread_cond_broadcast(&op->state_changed);
@@ -387,18 +387,17 @@ static int change_status(Operation *op, int from1, int from2, int to)
 
 static int operation_pause(TOperationControl *self)
 {
-    return change_status((Operation *)self, RUNNING, RUNNING, PAUSING);
+    return change_status((Operation *)self, RUNNING, RUNNING, RUNNING, PAUSING);
 }
 
 static int operation_resume(TOperationControl *self)
 {
-    return change_status((Operation *)self, PAUSING, PAUSED, RUNNING);
+    return change_status((Operation *)self, PAUSING, PAUSED, PAUSED, RUNNING);
 }
 
 static int operation_cancel(TOperationControl *self)
 {
-    Operation *op = (Operation *)self;
-    return change_status(op, RUNNING, PAUSING, EXITING) == 0 ? 0 : change_status(op, PAUSED, PAUSED, EXITING);
+    return change_status((Operation *)self, RUNNING, PAUSING, PAUSED, EXITING);
 }
 
 static int operation_bind(TOperationControl *self, TFileObject *inDocObj, TFileObject *outDocObj)
