@@ -83,6 +83,9 @@ public class LoaderTests
         Assert.Equal(DateTimeKind.Utc, fromLocal.UtcDateTime.Kind);
         Assert.Equal(local, fromLocal.LocalDateTime);
         Assert.Equal(12, fromLocal.Hour);
+        ClrDateTimeOffset fromUnspecified = new ClrDateTimeOffset(DateTime.SpecifyKind(local, DateTimeKind.Unspecified));
+        Assert.Equal(fromLocal.Offset, fromUnspecified.Offset);
+        Assert.Equal(12, fromUnspecified.Hour);
 
         DateTime utc = new DateTime(2026, 7, 15, 4, 0, 0, DateTimeKind.Utc);
         ClrDateTimeOffset fromUtc = new ClrDateTimeOffset(utc);

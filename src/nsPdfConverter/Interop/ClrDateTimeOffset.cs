@@ -22,7 +22,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         public ClrDateTimeOffset(DateTime dateTime)
         {
             DateTime dateTime1 = dateTime.ToUniversalTime();
-            DateTime local = dateTime.ToLocalTime();
+            DateTime local = dateTime1.ToLocalTime();
             DateTime = local;
             
             // Offset is local minus universal, so at UTC+8 a local 12:00 gives Offset of +8 hours
