@@ -9,7 +9,8 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
     internal partial class EnumObject : ae, EnumCtrlClass
     {
         private int mFileObjectCount;
-        private readonly Dictionary<int, FileObject> mFileObjects;
+        private readonly Dictionary<int, FileObject> mFileObjects =
+            new Dictionary<int, FileObject>();
 
         public unsafe EnumObject(TEnumObject* enumObject)
             : base(enumObject, true)
