@@ -1,5 +1,5 @@
 // Stand-in for .NET Framework's Microsoft.VisualC attributes, which .NET lacks: plain markers that
-// carry no behaviour, so src/NativeRuntime/Marshal.cs compiles.
+// carry no behaviour, so src/NativeRuntime/NativeCopyHelper.cs compiles.
 using System;
 
 namespace Microsoft.VisualC
