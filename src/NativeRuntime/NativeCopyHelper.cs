@@ -12,7 +12,7 @@ namespace NativeRuntime
         [System.Runtime.CompilerServices.SpecialName]
         public static unsafe void Assign(NativeCopyHelperA* destination, NativeCopyHelperA* source)
         {
-            Module1.em(destination, source);
+            NativeMethods.Assign(destination, source);
         }
     }
 
@@ -27,7 +27,7 @@ namespace NativeRuntime
         [System.Runtime.CompilerServices.SpecialName]
         public static unsafe void Assign(NativeCopyHelperB* destination, NativeCopyHelperB* source)
         {
-            Module1.fy(destination, source);
+            NativeMethods.Assign(destination, source);
         }
     }
 }

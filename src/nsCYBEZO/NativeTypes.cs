@@ -11,7 +11,7 @@ namespace nsCYBEZO
     /// <summary>
     /// Native narrow string: a pointer to its zero-terminated characters.
     /// </summary>
-    internal unsafe struct j
+    internal unsafe struct AnsiString
     {
         public sbyte* Characters;
     }
@@ -19,7 +19,7 @@ namespace nsCYBEZO
     /// <summary>
     /// Native UTF-16 string: a pointer to its zero-terminated characters.
     /// </summary>
-    internal unsafe struct u
+    internal unsafe struct WideString
     {
         public char* Characters;
     }

@@ -26,14 +26,14 @@ namespace nsQUARAVIK.nsClrUtility
             hModule = (HINSTANCE__*) 0;
             // Unload is a no-op here since the handle was just cleared.
             Unload();
-            hModule = Module1.LoadLibraryExW(dllPath, null, dwFlags);
+            hModule = NativeMethods.LoadLibraryExW(dllPath, null, dwFlags);
         }
 
         public unsafe DynamicLibrary(sbyte* dllPath, uint dwFlags)
         {
             hModule = (HINSTANCE__*) 0;
             Unload();
-            hModule = Module1.LoadLibraryExA(dllPath, null, dwFlags);
+            hModule = NativeMethods.LoadLibraryExA(dllPath, null, dwFlags);
         }
 
         public unsafe DynamicLibrary(string dllPath)
@@ -46,14 +46,14 @@ namespace nsQUARAVIK.nsClrUtility
         {
             hModule = (HINSTANCE__*) 0;
             Unload();
-            hModule = Module1.LoadLibraryExW(dllPath, null, 0);
+            hModule = NativeMethods.LoadLibraryExW(dllPath, null, 0);
         }
 
         public unsafe DynamicLibrary(sbyte* dllPath)
         {
             hModule = (HINSTANCE__*) 0;
             Unload();
-            hModule = Module1.LoadLibraryExA(dllPath, null, 0);
+            hModule = NativeMethods.LoadLibraryExA(dllPath, null, 0);
         }
 
         public unsafe DynamicLibrary()
@@ -95,11 +95,11 @@ namespace nsQUARAVIK.nsClrUtility
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
-        public unsafe bool LoadFromAnsiPath(j* dllPath)
+        public unsafe bool LoadFromAnsiPath(AnsiString* dllPath)
         {
-            sbyte* ptr = Module1.fw(dllPath);
+            sbyte* ptr = NativeMethods.GetCharacters(dllPath);
             Unload();
-            HINSTANCE__* hInstance = Module1.LoadLibraryExA(ptr, null, 0);
+            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExA(ptr, null, 0);
             hModule = hInstance;
             // Returns false when LoadLibraryEx fails; the handle is then null and IsValid is
             // false.
@@ -107,11 +107,11 @@ namespace nsQUARAVIK.nsClrUtility
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
-        public unsafe bool LoadFromWidePath(u* dllPath)
+        public unsafe bool LoadFromWidePath(WideString* dllPath)
         {
-            char* ptr = Module1.gd(dllPath);
+            char* ptr = NativeMethods.GetCharacters(dllPath);
             Unload();
-            HINSTANCE__* hInstance = Module1.LoadLibraryExW(ptr, null, 0);
+            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExW(ptr, null, 0);
             hModule = hInstance;
             return (nint) hInstance != 0;
         }
@@ -120,7 +120,7 @@ namespace nsQUARAVIK.nsClrUtility
         public unsafe bool Load(char* dllPath)
         {
             Unload();
-            HINSTANCE__* hInstance = Module1.LoadLibraryExW(dllPath, null, 0);
+            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExW(dllPath, null, 0);
             hModule = hInstance;
             return (nint) hInstance != 0;
         }
@@ -129,7 +129,7 @@ namespace nsQUARAVIK.nsClrUtility
         public unsafe bool Load(char* dllPath, uint dwFlags)
         {
             Unload();
-            HINSTANCE__* hInstance = Module1.LoadLibraryExW(dllPath, null, dwFlags);
+            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExW(dllPath, null, dwFlags);
             hModule = hInstance;
             return (nint) hInstance != 0;
         }
@@ -138,7 +138,7 @@ namespace nsQUARAVIK.nsClrUtility
         public unsafe bool Load(sbyte* dllPath)
         {
             Unload();
-            HINSTANCE__* hInstance = Module1.LoadLibraryExA(dllPath, null, 0);
+            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExA(dllPath, null, 0);
             hModule = hInstance;
             return (nint) hInstance != 0;
         }
@@ -147,7 +147,7 @@ namespace nsQUARAVIK.nsClrUtility
         public unsafe bool Load(sbyte* dllPath, uint dwFlags)
         {
             Unload();
-            HINSTANCE__* hInstance = Module1.LoadLibraryExA(dllPath, null, dwFlags);
+            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExA(dllPath, null, dwFlags);
             hModule = hInstance;
             return (nint) hInstance != 0;
         }
@@ -162,7 +162,7 @@ namespace nsQUARAVIK.nsClrUtility
             HINSTANCE__* hModule = this.hModule;
             // Returns null instead of calling GetProcAddress when no module is loaded.
             return hModule != null
-                ? (void*) Module1.GetProcAddress(hModule, symbolName)
+                ? (void*) NativeMethods.GetProcAddress(hModule, symbolName)
                 : (void*) null;
         }
 
@@ -194,7 +194,7 @@ namespace nsQUARAVIK.nsClrUtility
             }
 
             // Clearing the handle after FreeLibrary makes repeated Unload calls harmless.
-            Module1.FreeLibrary(ptr);
+            NativeMethods.FreeLibrary(ptr);
             hModule = null;
         }
 
@@ -211,7 +211,7 @@ namespace nsQUARAVIK.nsClrUtility
         public virtual unsafe string LibraryPath
         {
             // Null when nothing is loaded.
-            get { return Module1.GetModuleFileName(hModule); }
+            get { return NativeMethods.GetModuleFileName(hModule); }
             // Setter loads the given path with flags 0, releasing any previously loaded module.
             set { Load(value); }
         }

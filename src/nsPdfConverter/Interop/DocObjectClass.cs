@@ -242,7 +242,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
             {
                 if (mIsOwned)
                 {
-                    Module1.delete(((IntPtr) mLanguages).ToPointer());
+                    NativeMethods.delete(((IntPtr) mLanguages).ToPointer());
                 }
             }
 
@@ -279,7 +279,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
                 {
                     if (mIsOwned)
                     {
-                        Module1.delete(((IntPtr) mLanguages).ToPointer());
+                        NativeMethods.delete(((IntPtr) mLanguages).ToPointer());
                     }
 
                     return;

@@ -8,7 +8,7 @@ using nsCYBEZO;
 /// Module-level native routines that the library calls: the loader ones are handed on to
 /// NativeLibrary.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class NativeMethods
 {
     /// <summary>
     /// The path each module handle was loaded from; a handle reused by a later load is overwritten.
@@ -59,22 +59,22 @@ internal static unsafe class Module1
         NativeMemory.Free(pointer);
     }
 
-    public static void em(NativeCopyHelperA* destination, NativeCopyHelperA* source)
+    public static void Assign(NativeCopyHelperA* destination, NativeCopyHelperA* source)
     {
         *destination = *source;
     }
 
-    public static void fy(NativeCopyHelperB* destination, NativeCopyHelperB* source)
+    public static void Assign(NativeCopyHelperB* destination, NativeCopyHelperB* source)
     {
         *destination = *source;
     }
 
-    public static sbyte* fw(j* text)
+    public static sbyte* GetCharacters(AnsiString* text)
     {
         return text->Characters;
     }
 
-    public static char* gd(u* text)
+    public static char* GetCharacters(WideString* text)
     {
         return text->Characters;
     }
