@@ -15,11 +15,11 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         unsafe private RevNotify* mRevNotify;
         public event OperationCtrlClass.RevNotifyHandler RevEvent;
         /// <summary>
-        /// Builds the native RevNotify whose Notify calls RevEvent2.
+        /// Builds the native RevNotify whose Notify calls RaiseRevEvent.
         /// </summary>
         unsafe public ClrRevNotify()
         {
-            mRevEventFunction = RevEvent2;
+            mRevEventFunction = RaiseRevEvent;
             mRevNotify = (RevNotify*)Marshal.AllocHGlobal(sizeof(RevNotify));
             mRevNotify->Notify = (delegate* unmanaged[Cdecl]<TNoteType, int, int, void>)Marshal.GetFunctionPointerForDelegate(mRevEventFunction);
         }
@@ -34,7 +34,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         /// <summary>
         /// Native callback target; translates the native note into NotifyType and NotifyData.
         /// </summary>
-        void RevEvent2(TNoteType noteType, int level, int info)
+        void RaiseRevEvent(TNoteType noteType, int level, int info)
         {
             OperationCtrlClass.NotifyData noteData = new OperationCtrlClass.NotifyData(level, info);
             // With no subscribers the note is dropped.

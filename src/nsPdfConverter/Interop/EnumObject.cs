@@ -50,9 +50,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         /// gu runs on both the disposing and the finalizer path before base disposal. The finally
         /// block ensures the base releases the native object even if gu throws.
         /// </summary>
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool i)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (i)
+            if (disposing)
             {
                 try
                 {

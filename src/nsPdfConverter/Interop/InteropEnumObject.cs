@@ -77,9 +77,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         /// Enumeration state is cleared before the base releases the native pointer, on both
         /// dispose and finalize.
         /// </summary>
-        protected override void Dispose(bool i)
+        protected override void Dispose(bool disposing)
         {
-            if (i)
+            if (disposing)
             {
                 try
                 {

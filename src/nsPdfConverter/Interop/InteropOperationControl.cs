@@ -99,9 +99,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         /// Notification registrations are removed on both the dispose and finalize paths, before
         /// the base clears the pointer they need.
         /// </summary>
-        protected override void Dispose(bool i)
+        protected override void Dispose(bool disposing)
         {
-            if (i)
+            if (disposing)
             {
                 try
                 {

@@ -65,9 +65,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         /// Both the explicit and the finalizer paths remove every notification before base
         /// disposal. The finally block makes base disposal run even if the removal throws.
         /// </summary>
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool i)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (i)
+            if (disposing)
             {
                 try
                 {

@@ -92,7 +92,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
         /// <summary>
         /// Releases the native object when this wrapper owns it and still holds it.
         /// </summary>
-        private unsafe void ho()
+        private unsafe void OnDisposing()
         {
             TFileObject* ptr = GetPointer();
             if (mNeedRelease && ptr != null)
@@ -101,9 +101,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
             }
         }
 
-        private void hn()
+        private void OnFinalizing()
         {
-            ho();
+            OnDisposing();
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
             {
                 try
                 {
-                    ho();
+                    OnDisposing();
                 }
                 finally
                 {
@@ -128,7 +128,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
 
             try
             {
-                hn();
+                OnFinalizing();
             }
             finally
             {

@@ -47,9 +47,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
         /// <summary>
         /// Only clears fields; any native release is left to the derived hooks.
         /// </summary>
-        unsafe protected virtual void Dispose(bool i)
+        unsafe protected virtual void Dispose(bool disposing)
         {
-            if (i)
+            if (disposing)
             {
                 mPointer = null;
                 mDependency = null;
@@ -101,9 +101,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
         /// OnDisposing or OnFinalizing runs while the pointer is still valid; the base then clears
         /// it whatever happens.
         /// </summary>
-        protected override void Dispose(bool i)
+        protected override void Dispose(bool disposing)
         {
-            if (i)
+            if (disposing)
             {
                 try
                 {

@@ -47,9 +47,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
         /// <summary>
         /// Both branches only clear fields; the native object itself is not freed at this level.
         /// </summary>
-        unsafe protected virtual void Dispose(bool i)
+        unsafe protected virtual void Dispose(bool disposing)
         {
-            if (i)
+            if (disposing)
             {
                 mPointer = null;
                 mDependency = null;
@@ -105,9 +105,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
         /// Hooks run before the base clears the pointer, so they can still reach it; finally
         /// ensures clearing even if a hook throws.
         /// </summary>
-        protected override void Dispose(bool i)
+        protected override void Dispose(bool disposing)
         {
-            if (i)
+            if (disposing)
             {
                 try
                 {
