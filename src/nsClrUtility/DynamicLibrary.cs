@@ -17,13 +17,13 @@ namespace nsQUARAVIK.nsClrUtility
         {
             // The handle must be null before Load, because Load calls Unload, which frees any
             // non-null handle.
-            hModule = (HINSTANCE__*) 0;
+            hModule = null;
             Load(dllPath, dwFlags);
         }
 
         public unsafe DynamicLibrary(char* dllPath, uint dwFlags)
         {
-            hModule = (HINSTANCE__*) 0;
+            hModule = null;
             // Unload is a no-op here since the handle was just cleared.
             Unload();
             hModule = NativeMethods.LoadLibraryExW(dllPath, null, dwFlags);
@@ -31,34 +31,34 @@ namespace nsQUARAVIK.nsClrUtility
 
         public unsafe DynamicLibrary(sbyte* dllPath, uint dwFlags)
         {
-            hModule = (HINSTANCE__*) 0;
+            hModule = null;
             Unload();
             hModule = NativeMethods.LoadLibraryExA(dllPath, null, dwFlags);
         }
 
         public unsafe DynamicLibrary(string dllPath)
         {
-            hModule = (HINSTANCE__*) 0;
+            hModule = null;
             Load(dllPath);
         }
 
         public unsafe DynamicLibrary(char* dllPath)
         {
-            hModule = (HINSTANCE__*) 0;
+            hModule = null;
             Unload();
             hModule = NativeMethods.LoadLibraryExW(dllPath, null, 0);
         }
 
         public unsafe DynamicLibrary(sbyte* dllPath)
         {
-            hModule = (HINSTANCE__*) 0;
+            hModule = null;
             Unload();
             hModule = NativeMethods.LoadLibraryExA(dllPath, null, 0);
         }
 
         public unsafe DynamicLibrary()
         {
-            hModule = (HINSTANCE__*) 0;
+            hModule = null;
         }
 
         ~DynamicLibrary()
@@ -75,20 +75,20 @@ namespace nsQUARAVIK.nsClrUtility
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool Load(string dllPath, uint dwFlags)
         {
-            IntPtr zero = IntPtr.Zero;
+            IntPtr nativePath = IntPtr.Zero;
             bool result;
             try
             {
                 // The path is copied into unmanaged UTF-16 memory and freed in finally even if the
                 // load throws.
-                zero = Marshal.StringToHGlobalUni(dllPath);
-                result = Load((char*) ((void*) zero), dwFlags);
+                nativePath = Marshal.StringToHGlobalUni(dllPath);
+                result = Load((char*) nativePath, dwFlags);
             }
             finally
             {
                 // FreeHGlobal accepts IntPtr.Zero, so the finally is safe when the allocation
                 // itself failed.
-                Marshal.FreeHGlobal(zero);
+                Marshal.FreeHGlobal(nativePath);
             }
 
             return result;
@@ -99,11 +99,10 @@ namespace nsQUARAVIK.nsClrUtility
         {
             sbyte* ptr = NativeMethods.GetCharacters(dllPath);
             Unload();
-            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExA(ptr, null, 0);
-            hModule = hInstance;
+            hModule = NativeMethods.LoadLibraryExA(ptr, null, 0);
             // Returns false when LoadLibraryEx fails; the handle is then null and IsValid is
             // false.
-            return (nint) hInstance != 0;
+            return hModule != null;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -111,45 +110,40 @@ namespace nsQUARAVIK.nsClrUtility
         {
             char* ptr = NativeMethods.GetCharacters(dllPath);
             Unload();
-            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExW(ptr, null, 0);
-            hModule = hInstance;
-            return (nint) hInstance != 0;
+            hModule = NativeMethods.LoadLibraryExW(ptr, null, 0);
+            return hModule != null;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool Load(char* dllPath)
         {
             Unload();
-            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExW(dllPath, null, 0);
-            hModule = hInstance;
-            return (nint) hInstance != 0;
+            hModule = NativeMethods.LoadLibraryExW(dllPath, null, 0);
+            return hModule != null;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool Load(char* dllPath, uint dwFlags)
         {
             Unload();
-            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExW(dllPath, null, dwFlags);
-            hModule = hInstance;
-            return (nint) hInstance != 0;
+            hModule = NativeMethods.LoadLibraryExW(dllPath, null, dwFlags);
+            return hModule != null;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool Load(sbyte* dllPath)
         {
             Unload();
-            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExA(dllPath, null, 0);
-            hModule = hInstance;
-            return (nint) hInstance != 0;
+            hModule = NativeMethods.LoadLibraryExA(dllPath, null, 0);
+            return hModule != null;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool Load(sbyte* dllPath, uint dwFlags)
         {
             Unload();
-            HINSTANCE__* hInstance = NativeMethods.LoadLibraryExA(dllPath, null, dwFlags);
-            hModule = hInstance;
-            return (nint) hInstance != 0;
+            hModule = NativeMethods.LoadLibraryExA(dllPath, null, dwFlags);
+            return hModule != null;
         }
 
         public virtual unsafe IntPtr GetAddress(string symbolName)
@@ -159,27 +153,26 @@ namespace nsQUARAVIK.nsClrUtility
 
         public unsafe void* GetAddress(sbyte* symbolName)
         {
-            HINSTANCE__* hModule = this.hModule;
             // Returns null instead of calling GetProcAddress when no module is loaded.
             return hModule != null
-                ? (void*) NativeMethods.GetProcAddress(hModule, symbolName)
-                : (void*) null;
+                ? NativeMethods.GetProcAddress(hModule, symbolName)
+                : null;
         }
 
         public unsafe void* GetNativeAddress(string symbolName)
         {
-            IntPtr zero = IntPtr.Zero;
+            IntPtr nativeName = IntPtr.Zero;
             void* result;
             try
             {
                 // GetProcAddress takes ANSI names, so the symbol is marshalled as ANSI rather than
                 // Unicode.
-                zero = Marshal.StringToHGlobalAnsi(symbolName);
-                result = GetAddress((sbyte*) ((void*) zero));
+                nativeName = Marshal.StringToHGlobalAnsi(symbolName);
+                result = GetAddress((sbyte*) nativeName);
             }
             finally
             {
-                Marshal.FreeHGlobal(zero);
+                Marshal.FreeHGlobal(nativeName);
             }
 
             return result;
@@ -187,26 +180,25 @@ namespace nsQUARAVIK.nsClrUtility
 
         public virtual unsafe void Unload()
         {
-            HINSTANCE__* ptr = hModule;
-            if (ptr == null)
+            if (hModule == null)
             {
                 return;
             }
 
             // Clearing the handle after FreeLibrary makes repeated Unload calls harmless.
-            NativeMethods.FreeLibrary(ptr);
+            NativeMethods.FreeLibrary(hModule);
             hModule = null;
         }
 
         public virtual unsafe bool IsValid
         {
             [return: MarshalAs(UnmanagedType.U1)]
-            get { return (nint) hModule != 0; }
+            get { return hModule != null; }
         }
 
         public unsafe HINSTANCE__* NativeHandle => hModule;
 
-        public virtual unsafe nint Handle => new IntPtr((void*) hModule);
+        public virtual unsafe nint Handle => new IntPtr(hModule);
 
         public virtual unsafe string LibraryPath
         {

@@ -68,9 +68,8 @@ namespace nsQUARAVIK.nsClrUtility
 
         private void RemoveDependencies()
         {
-            Stack<object> dependencies = mDependencies;
             // Handles a null stack as well as an empty one.
-            if (dependencies == null || dependencies.Count <= 0)
+            if (mDependencies == null || mDependencies.Count <= 0)
                 return;
 
             do
