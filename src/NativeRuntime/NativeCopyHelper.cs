@@ -6,7 +6,7 @@ namespace NativeRuntime
     /// </summary>
     [System.Runtime.CompilerServices.NativeCppClass]
     [Microsoft.VisualC.DebugInfoInPDB]
-    [Microsoft.VisualC.MiscellaneousBits((byte) 64)]
+    [Microsoft.VisualC.MiscellaneousBits(64)]
     internal struct NativeCopyHelperA
     {
         [System.Runtime.CompilerServices.SpecialName]
@@ -21,7 +21,7 @@ namespace NativeRuntime
     /// </summary>
     [System.Runtime.CompilerServices.NativeCppClass]
     [Microsoft.VisualC.DebugInfoInPDB]
-    [Microsoft.VisualC.MiscellaneousBits((byte) 64)]
+    [Microsoft.VisualC.MiscellaneousBits(64)]
     internal struct NativeCopyHelperB
     {
         [System.Runtime.CompilerServices.SpecialName]

@@ -21,14 +21,13 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
 
         public ClrDateTimeOffset(DateTime dateTime)
         {
-            DateTime dateTime1 = dateTime.ToUniversalTime();
-            DateTime local = dateTime1.ToLocalTime();
+            DateTime universal = dateTime.ToUniversalTime();
+            DateTime local = universal.ToLocalTime();
             DateTime = local;
             
             // Offset is local minus universal, so at UTC+8 a local 12:00 gives Offset of +8 hours
             // and UTC 04:00.
-            TimeSpan timeSpan = local - dateTime1;
-            Offset = timeSpan;
+            Offset = local - universal;
         }
 
         /// <summary>
@@ -40,13 +39,11 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         {
             get
             {
-                DateTime getTimeOffset = DateTime.Now;
-                DateTime dateTime = getTimeOffset.ToUniversalTime();
+                DateTime now = DateTime.Now;
                 // Offset taken from the same reading so both values agree across a daylight-saving
                 // change.
-                TimeSpan offset = getTimeOffset - dateTime;
-                var ss = DateTime.SpecifyKind(getTimeOffset, DateTimeKind.Local);
-                return new ClrDateTimeOffset(ss, offset);
+                TimeSpan offset = now - now.ToUniversalTime();
+                return new ClrDateTimeOffset(DateTime.SpecifyKind(now, DateTimeKind.Local), offset);
             }
         }
 
@@ -54,12 +51,9 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         {
             get
             {
-                DateTime time = DateTime.UtcNow;
-                TimeSpan offset = TimeSpan.Zero;
                 // Kind is forced to Local with a zero offset, so UtcDateTime returns the same
                 // clock value.
-                var ss = DateTime.SpecifyKind(time, DateTimeKind.Local);
-                return new ClrDateTimeOffset(ss, offset);
+                return new ClrDateTimeOffset(DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Local), TimeSpan.Zero);
             }
         }
 

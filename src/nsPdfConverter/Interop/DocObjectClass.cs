@@ -56,7 +56,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
             public short MajorVersion
             {
                 // Keeps the low 16 bits and replaces the high 16 with the major value.
-                set { Version = (Version & 65535) | ((int) value << 16); }
+                set { Version = (Version & 65535) | (value << 16); }
             }
 
             public short MinorVersion
@@ -101,8 +101,8 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
                 set
                 {
                     // 10.7 becomes 10 and -10.7 becomes -10.
-                    PosX = (int) (double) value.X;
-                    PosY = (int) (double) value.Y;
+                    PosX = (int) value.X;
+                    PosY = (int) value.Y;
                 }
             }
 
@@ -121,8 +121,8 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
                 get { return new SizeF(SizeX, SizeY); }
                 set
                 {
-                    SizeX = (int) (double) value.Width;
-                    SizeY = (int) (double) value.Height;
+                    SizeX = (int) value.Width;
+                    SizeY = (int) value.Height;
                 }
             }
         }
@@ -242,7 +242,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
             {
                 if (mIsOwned)
                 {
-                    NativeMethods.delete(((IntPtr) mLanguages).ToPointer());
+                    NativeMethods.delete(mLanguages.ToPointer());
                 }
             }
 
@@ -257,14 +257,13 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
                 {
                     // Returns null both when the pointer is null and when Count is zero or
                     // negative.
-                    if (((IntPtr) mLanguages).ToPointer() != null)
+                    if (mLanguages.ToPointer() != null)
                     {
-                        int num = Count;
-                        if (num > 0)
+                        if (Count > 0)
                         {
-                            int[] array = new int[num];
+                            int[] array = new int[Count];
                             // Copies Count ints from the native buffer into a managed array.
-                            Marshal.Copy(mLanguages, array, 0, num);
+                            Marshal.Copy(mLanguages, array, 0, Count);
                             return array;
                         }
                     }
@@ -279,7 +278,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
                 {
                     if (mIsOwned)
                     {
-                        NativeMethods.delete(((IntPtr) mLanguages).ToPointer());
+                        NativeMethods.delete(mLanguages.ToPointer());
                     }
 
                     return;

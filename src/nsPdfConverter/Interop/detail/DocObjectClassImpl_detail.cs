@@ -24,7 +24,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
 
         private unsafe void ReleaseReferences()
         {
-            mPointer = (TFileObject*) 0;
+            mPointer = null;
             mDependency = null;
         }
 
@@ -56,7 +56,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop.detail
         {
             if (disposing)
             {
-                mPointer = (TFileObject*) 0;
+                mPointer = null;
                 mDependency = null;
                 return;
             }
