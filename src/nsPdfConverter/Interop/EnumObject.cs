@@ -6,7 +6,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
     using nsQUARAVIK.nsPdfConverter.Interop.detail;
     using nsCYBEZO;
 
-    internal partial class EnumObject : ae, EnumCtrlClass
+    internal partial class EnumObject : OwnedEnumObjectBase, EnumCtrlClass
     {
         private int mFileObjectCount;
         private readonly Dictionary<int, FileObject> mFileObjects =
@@ -20,7 +20,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
 
         private void DestroyManaged()
         {
-            gu();
+            ClearEnum();
         }
 
         /// <summary>
@@ -47,8 +47,8 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
         }
 
         /// <summary>
-        /// gu runs on both the disposing and the finalizer path before base disposal. The finally
-        /// block ensures the base releases the native object even if gu throws.
+        /// ClearEnum runs on both the disposing and the finalizer path before base disposal. The
+        /// finally block ensures the base releases the native object even if ClearEnum throws.
         /// </summary>
         protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
@@ -56,7 +56,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
             {
                 try
                 {
-                    gu();
+                    ClearEnum();
                 }
                 finally
                 {
@@ -67,7 +67,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
             {
                 try
                 {
-                    gu();
+                    ClearEnum();
                 }
                 finally
                 {

@@ -5,7 +5,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
     using nsQUARAVIK.nsPdfConverter.Interop.detail;
     using nsCYBEZO;
 
-    internal partial class FileObject : x, DocObjectClass
+    internal partial class FileObject : OwnedNativeFileHandle, DocObjectClass
     {
         public unsafe FileObject(TFileObject* fileObject)
             : base(fileObject, true)

@@ -6,7 +6,7 @@ namespace nsQUARAVIK.nsPdfConverter.Interop
     using nsQUARAVIK.nsPdfConverter.Interop.detail;
     using nsCYBEZO;
 
-    internal partial class OperationControl : ac, OperationCtrlClass
+    internal partial class OperationControl : OwnedOperationControlBase, OperationCtrlClass
     {
         /// <summary>
         /// Keyed by handler, so each handler has at most one entry. Keeping the ClrRevNotify here
